@@ -169,7 +169,7 @@ public class JobTests
         generator.Rotation = Rot4.South;
         Assert.Equal(new IntVec3(6, 0, 5), generator.PedalCellFor(pawn));
         // Another rider holds the pedal cell.
-        map.reservations[new IntVec3(6, 0, 5)] = new Pawn();
+        new Pawn { Map = map }.Reserve(new IntVec3(6, 0, 5), null, 1, -1, null, true);
         Assert.Equal(new IntVec3(5, 0, 5), generator.PedalCellFor(pawn));
     }
 
