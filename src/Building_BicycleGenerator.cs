@@ -80,9 +80,7 @@ namespace WarmWoodTechFurniture
         {
             get
             {
-                var cells = new List<IntVec3>();
-                cells.Add(PedalCell);
-                return cells;
+                return new List<IntVec3> { PedalCell };
             }
         }
 
