@@ -292,7 +292,7 @@ namespace WarmWoodTechFurniture
             }
             if (PedalGlowComp != null)
             {
-                PedalGlowComp.UpdateLit(base.Map);
+                PedalGlowComp.UpdateLit(Map);
             }
         }
 
@@ -408,7 +408,7 @@ namespace WarmWoodTechFurniture
         {
             CurrentOutputWatts = CalculateCurrentOutputWatts();
             // Setting PowerOutput directly lets a pedal call change grid output on the same tick.
-            base.PowerOutput = CurrentOutputWatts;
+            PowerOutput = CurrentOutputWatts;
         }
 
         private float CalculateCurrentOutputWatts()
