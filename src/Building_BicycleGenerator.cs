@@ -284,8 +284,7 @@ namespace WarmWoodTechFurniture
                 return;
             }
 
-            CellRect rect = OccupiedRect();
-            foreach (IntVec3 cell in rect)
+            foreach (IntVec3 cell in OccupiedRect())
             {
                 // Marks every occupied cell so the Things layer reprints with the other Graphic.
                 Map.mapDrawer.MapMeshDirty(cell, MapMeshFlagDefOf.Things);
